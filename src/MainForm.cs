@@ -13,9 +13,9 @@ using Microsoft.Web.WebView2.WinForms;
 namespace BrateLix {
     public class MainForm : Form {
         // 内网 / 外网 两套地址
-        private const string LAN = "http://192.168.0.199:8088/";
-        private const string WAN = "https://erp.factory.example/";
-        private static readonly string[] Hosts = { "192.168.0.199", "203.0.113.10", "erp.factory.example" };
+        private static readonly string LAN = Environment.GetEnvironmentVariable("BRATELIX_LAN") ?? "http://192.168.0.199:8088/";
+        private static readonly string WAN = Environment.GetEnvironmentVariable("BRATELIX_WAN") ?? "https://erp.factory.example/";
+        private static readonly string[] Hosts = { new Uri(LAN).Host, "203.0.113.10", new Uri(WAN).Host };
         private static readonly string DataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrateLix");
 
