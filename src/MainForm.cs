@@ -54,7 +54,7 @@ namespace BrateLix {
             StartPosition = FormStartPosition.Manual;
             RestoreBounds_();
             Controls.Add(web);
-            Load += (s, e) => { if (selfTest == null) InitTray(); if (startInTray) Hide(); }; // 托盘就绪后再隐藏
+            Load += (s, e) => { if (selfTest == null) InitTray(); if (startInTray) BeginInvoke(new Action(Hide)); }; // 托盘就绪后再隐藏（Load 里直接 Hide 会被随后的显示盖掉）
             Load += async (s, e) => await Start();
             FormClosing += (s, e) => {
                 if (selfTest != null) return;

@@ -1,0 +1,44 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace BrateLix.Tests {
+    public class TrayUpdateTests {
+        // 假安装包：托管 exe，把收到的参数写进 args.txt，补零到 100 KB 以上
+        static byte[] FakeSetup(string dir) {
+            string exe = Path.Combine(dir, "fake-setup.exe"), args = Path.Combine(dir, "args.txt").Replace("\\", "\\\\");
+            var r = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe },
+                "class S { static void Main(string[] a) { System.IO.File.WriteAllText(\"" + args + "\", string.Join(\" \", a)); } }");
+            Assert.False(r.Errors.HasErrors);
+            var b = File.ReadAllBytes(exe);
+            Array.Resize(ref b, 120 * 1024);
+            return b;
+        }
+
+        static TestServer Erp(string version, byte[] setup) => new TestServer(q =>
+            q.Url.AbsolutePath == "/desktop-install/version.txt" ? Encoding.UTF8.GetBytes(version) :
+            q.Url.AbsolutePath == "/desktop-install/setup.exe" ? setup : Encoding.UTF8.GetBytes("<title>ERP</title>"));
+
+        [Fact]
+        public void TrayStartInstallsNewerVersionSilently() {
+            string newer = ProgramRun.TempDir(), same = ProgramRun.TempDir();
+            using (var erp = Erp("1.5.0", FakeSetup(newer)))
+            using (var old = Erp("1.4.0", FakeSetup(same)))
+            using (var p = ProgramRun.Start("--tray", newer, "TMPDIR", newer, "BRATELIX_LAN", erp.Url, "BRATELIX_WAN", erp.Url))
+            using (var q = ProgramRun.Start("--tray", same, "TMPDIR", same, "BRATELIX_LAN", old.Url, "BRATELIX_WAN", old.Url)) {
+                bool exited = p.WaitForExit(20000);
+                for (int i = 0; i < 50 && !File.Exists(Path.Combine(newer, "args.txt")); i++) Thread.Sleep(200);
+                Assert.True(exited, "program still running");
+                Assert.True(File.Exists(Path.Combine(newer, "BrateLix-setup-1.5.0.exe")));
+                Assert.Equal("/S /tray", File.ReadAllText(Path.Combine(newer, "args.txt")));
+                Assert.False(q.HasExited);
+                Assert.Empty(Directory.GetFiles(same, "BrateLix-setup-*"));
+                q.Kill();
+            }
+        }
+    }
+}
