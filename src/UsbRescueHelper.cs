@@ -46,7 +46,7 @@ namespace BrateLix {
                 if (c == '\\' && ++i < s.Length) {
                     c = s[i];
                     int k = "bfnrt".IndexOf(c);
-                    if (c == 'u') { c = (char)Convert.ToInt32(s.Substring(i + 1, 4), 16); i += 4; }
+                    if (c == 'u' && i + 4 < s.Length) { c = (char)Convert.ToInt32(s.Substring(i + 1, 4), 16); i += 4; }
                     else if (k >= 0) c = "\b\f\n\r\t"[k];
                 }
                 sb.Append(c);

@@ -17,15 +17,9 @@ namespace BrateLix.Tests {
         static TestServer Erp() => new TestServer(r =>
             r.Headers["Cookie"] != "sid=abc; u=7" ? null : r.Url.AbsolutePath == "/p/rescue.img" ? Payload : r.Url.AbsolutePath == "/p/boot.bin" ? Boot : null);
 
-        static string TempDir() {
-            string d = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         [Fact]
         public async Task RefreshWritesCheckedPayloadWithCookies() {
-            string drive = TempDir(), states = "";
+            string drive = ProgramRun.TempDir(), states = "";
             using (var erp = Erp()) {
                 await UsbRescueHelper.RefreshUsbAsync(drive, erp.Url + "p/rescue.img", Sha(Payload).ToLowerInvariant(), "sid=abc; u=7",
                     (s, p, t) => { if (!states.EndsWith(s)) states += " " + s; });
@@ -38,7 +32,7 @@ namespace BrateLix.Tests {
 
         [Fact]
         public async Task RefreshWithWrongHashLeavesDriveAlone() {
-            string drive = TempDir(), old = Path.Combine(drive, "rescue.img");
+            string drive = ProgramRun.TempDir(), old = Path.Combine(drive, "rescue.img");
             File.WriteAllText(old, "old");
             using (var erp = Erp())
                 await Assert.ThrowsAsync<InvalidDataException>(() =>
