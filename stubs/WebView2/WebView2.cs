@@ -219,7 +219,7 @@ namespace Microsoft.Web.WebView2.Core {
 
         void AddText(string html) {
             string text = Text(html);
-            if (text.Length > 0) page.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(Math.Max(200, page.Width - 40), 0) });
+            if (text.Length > 0) page.Controls.Add(new Label { Text = text, AutoSize = true, UseMnemonic = false, MaximumSize = new Size(Math.Max(200, page.Width - 40), 0) });
         }
 
         void AddLink(string attrs, string text) {
@@ -251,7 +251,7 @@ namespace Microsoft.Web.WebView2.Core {
                 case "document.title": return Task.FromResult(Json(DocumentTitle));
                 case "navigator.userAgent": return Task.FromResult(Json(Settings.UserAgent));
             }
-            page.Controls.Add(new Label { Text = "script: " + script, AutoSize = true, ForeColor = Color.Gray });
+            page.Controls.Add(new Label { Text = "script: " + script, AutoSize = true, UseMnemonic = false, ForeColor = Color.Gray });
             page.SetFlowBreak(page.Controls[page.Controls.Count - 1], true);
             return Task.FromResult("null");
         }
