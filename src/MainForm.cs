@@ -3,8 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -310,9 +314,37 @@ namespace BrateLix {
                 if (!fi.Exists || fi.Length < 102400) return false;
                 using (var fs = fi.OpenRead()) {
                     int a = fs.ReadByte(), b = fs.ReadByte();
-                    return a == 0x4D && b == 0x5A;
+                    return a == 0x4D && b == 0x5A && SignedLikeMe(File.ReadAllBytes(path));
                 }
             } catch { return false; }
+        }
+
+        // 安装包须带完好的 Authenticode 签名，且与本程序是同一张签名证书（本程序未签名则一律不装）
+        static bool SignedLikeMe(byte[] pe) {
+            var me = SignerOf(File.ReadAllBytes(Application.ExecutablePath));
+            var it = SignerOf(pe);
+            return me != null && it != null && me.Thumbprint == it.Thumbprint;
+        }
+
+        // 验签名并核对 PE 摘要（跳过校验和与证书表目录项，算到证书表为止）；未签名或文件被改过 → null
+        static X509Certificate2 SignerOf(byte[] pe) {
+            try {
+                int opt = BitConverter.ToInt32(pe, 0x3C) + 24;
+                int dir = opt + (BitConverter.ToUInt16(pe, opt) == 0x20B ? 144 : 128);
+                int off = BitConverter.ToInt32(pe, dir), len = BitConverter.ToInt32(pe, dir + 4);
+                if (off + len != pe.Length) return null;
+                var cms = new SignedCms();
+                cms.Decode(pe.Skip(off + 8).Take(len - 8).ToArray());
+                cms.CheckSignature(true);
+                var signer = cms.SignerInfos[0];
+                using (var h = HashAlgorithm.Create(signer.DigestAlgorithm.FriendlyName)) {
+                    h.TransformBlock(pe, 0, opt + 64, null, 0);
+                    h.TransformBlock(pe, opt + 68, dir - opt - 68, null, 0);
+                    h.TransformFinalBlock(pe, dir + 8, off - dir - 8);
+                    var c = cms.ContentInfo.Content;
+                    return c.Skip(c.Length - h.Hash.Length).SequenceEqual(h.Hash) ? signer.Certificate : null;
+                }
+            } catch { return null; }
         }
 
         async Task DownloadUpdate() {
@@ -324,7 +356,7 @@ namespace BrateLix {
                 string part = file + ".part";
                 using (var big = new HttpClient { Timeout = TimeSpan.FromMinutes(5) }) {
                     byte[] data = await big.GetByteArrayAsync(baseUrl + "desktop-install/setup.exe");
-                    if (data == null || data.Length < 100 * 1024 || data[0] != 0x4D || data[1] != 0x5A) return;
+                    if (data == null || data.Length < 100 * 1024 || data[0] != 0x4D || data[1] != 0x5A || !SignedLikeMe(data)) return;
                     File.WriteAllBytes(part, data);
                 }
                 if (File.Exists(file)) File.Delete(file);
