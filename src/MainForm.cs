@@ -382,7 +382,9 @@ namespace BrateLix {
                     ApplyPendingUpdate(Visible, !Visible);
                     quitting = true; ForceExitWithWatchdog(); Close();
                 }
-            } catch { }
+            } catch (Exception ex) {
+                MessageBox.Show("检查更新失败：" + ex.Message, "羽薇工厂ERP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
         struct LASTINPUTINFO { public uint cbSize; public uint dwTime; }
