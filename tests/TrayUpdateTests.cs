@@ -9,11 +9,12 @@ using Xunit;
 
 namespace BrateLix.Tests {
     public class TrayUpdateTests {
-        // 假安装包：托管 exe，把收到的参数写进 args.txt，补零到 100 KB 以上；signed = 用给测试输出里 BrateLix.exe 签名的同一张证书签名
+        // 假安装包：托管 exe，把收到的参数写进 args.txt（先写 .tmp 再改名，测试不会读到半个文件），补零到 100 KB 以上；signed = 用给测试输出里 BrateLix.exe 签名的同一张证书签名
         static byte[] FakeSetup(string dir, bool signed = true) {
             string exe = Path.Combine(dir, "fake-setup.exe"), args = Path.Combine(dir, "args.txt").Replace("\\", "\\\\");
             var r = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe },
-                "class S { static void Main(string[] a) { System.IO.File.WriteAllText(\"" + args + "\", string.Join(\" \", a)); } }");
+                "class S { static void Main(string[] a) { System.IO.File.WriteAllText(\"" + args + ".tmp\", string.Join(\" \", a)); " +
+                "System.IO.File.Move(\"" + args + ".tmp\", \"" + args + "\"); } }");
             Assert.False(r.Errors.HasErrors);
             var b = File.ReadAllBytes(exe);
             Array.Resize(ref b, 120 * 1024);
