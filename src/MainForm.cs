@@ -56,7 +56,7 @@ namespace BrateLix {
             BackColor = Color.FromArgb(15, 42, 71);
             MinimumSize = new Size(900, 600);
             StartPosition = FormStartPosition.Manual;
-            RestoreBounds_();
+            LoadBounds();
             Controls.Add(web);
             Load += (s, e) => { if (selfTest == null) InitTray(); if (startInTray) BeginInvoke(new Action(Hide)); }; // 托盘就绪后再隐藏（Load 里直接 Hide 会被随后的显示盖掉）
             Load += async (s, e) => await Start();
@@ -400,7 +400,7 @@ namespace BrateLix {
         // ---------- 记住窗口位置 ----------
         string BoundsFile { get { return Path.Combine(DataDir, "window.txt"); } }
 
-        void RestoreBounds_() {
+        void LoadBounds() {
             try {
                 var p = File.ReadAllText(BoundsFile).Split(',');
                 var r = new Rectangle(int.Parse(p[0]), int.Parse(p[1]), int.Parse(p[2]), int.Parse(p[3]));
