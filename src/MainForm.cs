@@ -394,7 +394,7 @@ namespace BrateLix {
         static double GetIdleMinutes() {
             var li = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf(typeof(LASTINPUTINFO)) };
             if (!GetLastInputInfo(ref li)) return 0;
-            return (uint)((unchecked((uint)Environment.TickCount)) - li.dwTime) / 60000.0;
+            return (unchecked((uint)Environment.TickCount) - li.dwTime) / 60000.0;
         }
 
         // ---------- 记住窗口位置 ----------
